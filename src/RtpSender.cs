@@ -129,12 +129,11 @@ public sealed class RtpSender : IDisposable
             BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(4), timestamp);
             BinaryPrimitives.WriteUInt32BigEndian(bytes.AsSpan(8), ssrc);
         }
-        var dualMono = channels == 1;
         for (var index = 0; index < block.Length; index++)
         {
             var sample = (short)MathF.Round(Math.Clamp(block[index], -1f, 1f) * short.MaxValue);
             BinaryPrimitives.WriteInt16BigEndian(packet.AsSpan(HeaderLength + index * 2), sample);
-            if (!dualMono) continue;
+            if (channels > 1) continue;
             BinaryPrimitives.WriteInt16BigEndian(dualMonoPacket.AsSpan(HeaderLength + index * 4), sample);
             BinaryPrimitives.WriteInt16BigEndian(dualMonoPacket.AsSpan(HeaderLength + index * 4 + 2), sample);
         }
