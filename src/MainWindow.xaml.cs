@@ -352,7 +352,6 @@ public sealed partial class MainWindow : Window
             // The size is checked before the file is read. The limit is 16 KiB, which is 16384
             // bytes.
             if (properties.Size > 16 * 1024) throw new InvalidDataException("The licence is too large.");
-            var licensing = this.licensing;
             var text = await Windows.Storage.FileIO.ReadTextAsync(file);
             licensing.Import(text);
             // A running sender was created with the trial expiry (see StartStreaming). It is told
