@@ -62,8 +62,8 @@ public sealed class AudioInput : IDisposable
     /// <summary>A loopback device delivers nothing while nothing plays.</summary>
     public bool HasRecentAudio => Environment.TickCount64 - Interlocked.Read(ref lastAudio) < 1000;
 
-    /// <summary>The largest absolute sample of each channel since the previous call; for mono in Item1.</summary>
-    public (float, float) ReadPeaks()
+    /// <summary>The largest absolute sample of each channel since the previous call; for mono in Left.</summary>
+    public (float Left, float Right) ReadPeaks()
     {
         lock (gate)
         {

@@ -290,10 +290,10 @@ public sealed partial class MainWindow : Window
         var now = Environment.TickCount64;
         if (settings.Channels == 2)
         {
-            leftMeter.Update(peaks.Item1, now);
-            rightMeter.Update(peaks.Item2, now);
+            leftMeter.Update(peaks.Left, now);
+            rightMeter.Update(peaks.Right, now);
         }
-        else monoMeter.Update(peaks.Item1, now);
+        else monoMeter.Update(peaks.Left, now);
         if (sender is not null)
         {
             // "No enabled destinations" takes priority over "Waiting for audio".
